@@ -1,0 +1,47 @@
+/*
+ * Gives other code a read-only view of the weekly delivery in progress. It returns true only when
+ * an active contract belongs to the loaded run and today lies between its offer day and its
+ * deadline night.
+ */
+using System;
+
+namespace WeeklyContracts {
+  public static class CalendarApi {
+    // ──────────────────────────────────────────────────────────────────
+    // Returns the visible part of the current weekly job: its title, the
+    // quantity, the material it accepts and the deadline day.
+    // Read-only: it changes nothing, and it honours the same weekly window
+    // and deadline as the contract itself - nothing surfaces outside that
+    // span.
+    // ──────────────────────────────────────────────────────────────────
+    public static bool TryGetActiveDelivery(out string title, out int quantity,
+        out string resourceName, out int deadlineDay) {
+      // Outputs are cleared first, so every false return leaves null names and zero numbers.
+      title = resourceName = null; quantity = deadlineDay = 0;
+      var c = Plugin.Current ?? Plugin.Restored;
+      if (c == null || c.stage != Stage.Active) return false;
+
+      var gm = SuperFantasyKingdom.GameManager.Instance;
+      var gdm = SuperFantasyKingdom.GameDataManager.Instance;
+      var dm = SuperFantasyKingdom.DaytimeManager.Instance;
+      // A contract whose run ID differs from the current run is not reported.
+      if (gm == null || !gm.IsGameLoaded() || gm.IsUnloading() ||
+          gdm == null || dm == null ||
+          SuperFantasyKingdom.RaceManager.Instance == null ||
+          string.IsNullOrEmpty(c.run) || c.run != gdm.GetRunID()) return false;
+
+      int day = dm.CurrentDay();
+      // The deadline day still counts until night. With deadline 7, day 7 passes by day and fails
+      // at night, and day 8 fails at any hour.
+      if (c.offeredDay < 1 || day < c.offeredDay ||
+          c.IsPastDeadline(day, dm.IsNight()) ||
+          !Enum.IsDefined(typeof(OrderKind), c.selected)) return false;
+
+      var terms = c.Terms; var resource = Kingdom.Material(c.selected);
+      title = terms.Title; quantity = terms.Quantity;
+      resourceName = Kingdom.Supported(resource) ? resource.GetName() : terms.Slot.ToString();
+      deadlineDay = c.deadline;
+      return true;
+    }
+  }
+}
