@@ -80,7 +80,7 @@ namespace WeeklyContracts
 
     internal void Decide(bool accept)
     {
-      if (stage == Stage.Offered) stage = accept ? Stage.Active : Stage.Refused;
+      if (stage == Stage.Offered) stage = accept ? Stage.Active : Stage.Declined;
     }
 
     internal bool Accept(OrderKind kind)

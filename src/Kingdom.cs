@@ -15,7 +15,7 @@ namespace WeeklyContracts
 {
     internal static class Kingdom
     {
-        internal static ResourceData Bread => RaceManager.Instance.GetResourceData(ResourceType.BigBread);
+        internal static ResourceData Bread => RaceManager.Instance.GetResourceData(ResourceType.Food);
 
         internal static ResourceData Material(OrderKind kind)
             => RaceManager.Instance.GetResourceData(OrderTerms.Get(kind).Slot);

@@ -214,7 +214,7 @@ namespace WeeklyContracts
                 terms.Difficulty, deadline), 14f, 301f, 252f, 26f, 23f);
             // With zero or negative coins, the card shows the relic icon and its own relic line
             // instead of terms.Reward.
-            var reward = terms.Coins > 0 ? ResourceType.coins : ResourceType.relic;
+            var reward = terms.Coins > 0 ? ResourceType.Gold : ResourceType.Evolution;
             ContractCards.Icon(ContractCards.Box("Reward icon", card, 23f, 329f, 25f, 25f),
                 RaceManager.Instance.GetResourceIcon(reward));
             Caption(card, font, "Reward", terms.Coins > 0 ? terms.Reward : "Choose 1 of 3 relics",
@@ -325,47 +325,5 @@ namespace WeeklyContracts
                 || state == SelectionState.Selected
                 || state == SelectionState.Pressed;
         }
-    }
-
-    internal sealed class OrderTerms
-    {
-        /// <summary>
-        /// Get indexes this array by the enum's integer value, so each entry must sit at its Kind's
-        /// index; a kind past the last entry throws.
-        /// </summary>
-        private static readonly OrderTerms[] Catalog =
-        {
-            new OrderTerms(OrderKind.Bread, "Bread for the Watch", ResourceType.bread, 6, 0),
-            new OrderTerms(OrderKind.Timber, "Firewood for Camp", ResourceType.wood, 3, 2),
-            new OrderTerms(OrderKind.Stone, "Mend the Wall", ResourceType.stone, 4, 3),
-            new OrderTerms(OrderKind.Boards, "Repair the Bridge", ResourceType.boards, 5, 5),
-            new OrderTerms(OrderKind.Grain, "Stock the Granary", ResourceType.grain, 4, 3),
-            new OrderTerms(OrderKind.Fish, "Feed the Scouts", ResourceType.fish, 3, 2),
-            new OrderTerms(OrderKind.Water, "Fill the Canteens", ResourceType.water, 2, 1),
-        };
-
-        internal readonly OrderKind Kind;
-        internal readonly string Title;
-        internal readonly ResourceType Slot;
-        /// <summary>
-        /// Quantity is the amount to deliver and also sets Difficulty; Coins is the cash reward,
-        /// with zero meaning a relic.
-        /// </summary>
-        internal readonly int Quantity;
-        internal readonly int Coins;
-
-        private OrderTerms(OrderKind kind, string title, ResourceType slot, int quantity, int coins)
-        { Kind = kind; Title = title; Slot = slot; Quantity = quantity; Coins = coins; }
-
-        internal static OrderTerms Get(OrderKind kind) { return Catalog[(int)kind]; }
-        /// <summary>
-        /// 1 gives "1 coin", 5 gives "5 coins", and 0 gives the relic choice.
-        /// </summary>
-        internal string Reward { get { return Coins != 0 ? Coins != 1 ? Coins + " coins" : "1 coin" : "Choose 1 of 3 run relics"; } }
-        /// <summary>
-        /// 3 or less is Easy, 4 is Standard, 5 or more is Hard, so Bread at 6 is Hard and Water at
-        /// 2 is Easy.
-        /// </summary>
-        internal string Difficulty { get { return Quantity > 3 ? Quantity > 4 ? "Hard" : "Standard" : "Easy"; } }
     }
 }

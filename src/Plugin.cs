@@ -377,7 +377,7 @@ namespace WeeklyContracts {
                 // cancels still pass through.
                 var handoff = Instance?.modal;
                 if (handoff == null || !handoff.IsOpen) return true;
-                return !(context.control?.device is Pointer);
+                return !(context.control?.device is UnityEngine.InputSystem.Pointer);
             }
         }
         /// <summary>
