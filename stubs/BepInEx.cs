@@ -54,12 +54,7 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
 
-        void Log(string level, object data)
-        {
-            var line = $"[{level}:{source}] {data}";
-            Lines.Add(line);
-            Console.Error.WriteLine(line);
-        }
+        void Log(string level, object data) => Lines.Add($"[{level}:{source}] {data}");
     }
 }
 

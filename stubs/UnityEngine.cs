@@ -59,7 +59,10 @@ namespace UnityEngine
         public override string ToString() => name;
     }
 
-    public class ScriptableObject : Object { }
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
+    }
     public class Material : Object { }
 
     public sealed class GameObject : Object
