@@ -30,7 +30,7 @@ namespace WeeklyContracts.Tests
         /// <summary>Runs commands, one a line, and returns what the last printed.</summary>
         protected string Run(string commands) => commands.Split('\n').Select(Host.Execute).Last();
 
-        protected static Contract Current => Plugin.Current;
+        internal static Contract Current => Plugin.Current;
         protected string Screen => Host.Describe();
 
         /// <summary>A new run, at the morning of day 1, with the offers card open.</summary>
