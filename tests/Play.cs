@@ -28,7 +28,7 @@ namespace WeeklyContracts.Tests
         }
 
         /// <summary>Runs commands, one a line, and returns what the last printed.</summary>
-        protected string Run(string commands) => commands.Split('\n').Select(Host.Execute).Last();
+        protected string Run(string commands) => commands.Split('\n').Select(Host.Execute).ToArray().Last();
 
         internal static Contract Current => Plugin.Current;
         protected string Screen => Host.Describe();
