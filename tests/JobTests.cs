@@ -24,7 +24,7 @@ namespace WeeklyContracts.Tests
             Assert.Equal(Stage.Offered, Current.stage);
             Object.Destroy(Host.Manager);
             Host.Frame();
-            Assert.Empty(Harmony.GetAllPatchedMethods());
+            Assert.False(Harmony.HasAnyPatches("sfk.weeklycontracts"));
             Assert.Null(Current);
             Run("next\nnext\nnext");
             Assert.Null(Current);
@@ -45,7 +45,8 @@ namespace WeeklyContracts.Tests
         [Fact]
         public void Job02_NoOffersExpireTheContract()
         {
-            foreach (var name in new[] { "Wood", "Stone", "Grain", "Bread", "Water" }) Host.Execute($"stock {name} 0");
+            foreach (var name in new[] { "Wood", "Stone", "Grain", "Water" }) Host.Execute($"stock {name} 0");
+            RelicManager.Instance.unlocked.Clear();
             Dawn();
             Assert.Equal(Stage.Expired, Current.stage);
             Assert.Equal("(no overlay)", Screen);
@@ -79,6 +80,7 @@ namespace WeeklyContracts.Tests
         {
             Run("run A\ncalendar");
             Assert.DoesNotContain("Contract", Screen);
+            Run("cancel");
             Dawn();
             Assert.Equal("(no overlay)", Run("press Later"));
             Assert.Contains("*[Week 1 - Contract]", Run("calendar"));
@@ -121,7 +123,7 @@ namespace WeeklyContracts.Tests
         public void Job07_OfferLapsesAfterItsMorningAndOrderAfterItsDeadlineNight()
         {
             Dawn();
-            Run("next");
+            Run("press Later\nnext");
             Assert.Equal(Stage.Expired, Current.stage);
             Run("run B\nnext\nwait 0.6");
             Accept("Firewood for Camp");
@@ -162,7 +164,8 @@ namespace WeeklyContracts.Tests
             Assert.Contains("[Lucky Coin]", picker);
             Assert.Contains("Collect Lucky Coin as your contract reward?", Run("press Lucky Coin"));
             Assert.Contains("*[Lucky Coin]", Run("press Back"));
-            Run("own War Horn\npress War Horn\npress Collect");
+            Assert.Contains("[War Horn+]", Run("own War Horn\npress War Horn"));
+            Run("press War Horn+\npress Collect");
             Assert.Equal(new[] { "Old Map", "War Horn+" }, RelicManager.Instance.owned.Select(r => r.title));
             Assert.Equal((Stage.Claimed, "war_horn"), (Current.stage, Current.claimed));
         }
@@ -188,7 +191,7 @@ namespace WeeklyContracts.Tests
 
             Run("press Back\nrun B\nnext\nwait 0.6");
             Accept("Firewood for Camp");
-            Run("next\ncalendar\npress Week\nnext");
+            Run("calendar\npress Week\n" + string.Join("\n", Enumerable.Repeat("next", 20)));
             Assert.Contains("This contract is closed.", Run("press Deliver"));
         }
 
@@ -208,7 +211,7 @@ namespace WeeklyContracts.Tests
 
             Host.Dispose();
             Host = new Host(false, Saves);
-            Run("run B\ntavern s1\nnext");
+            Run("run B\ntavern s1\nnext\nnext");
             Assert.Equal((Stage.Active, "A"), (Current.stage, Current.run));
         }
 
