@@ -42,11 +42,12 @@ internal static class SaveHooks{
 	/// <summary>
 	/// Finalizer runs even when loading throws, so reading never stays on.
 	/// </summary>
-	[HarmonyPatch(typeof(GameDataManager),nameof(GameDataManager.PositionWorldBuildings))]internal static class Read{static void Prefix(){BeginRead();}static void Postfix(GameData ___m_GameData){Restore(___m_GameData);}static void Finalizer(){EndRead();}}
+	[HarmonyPatch(typeof(GameDataManager),"PositionWorldBuildings")]internal static class Read{static void Prefix(){BeginRead();}static void Postfix(GameData ___m_GameData){Restore(___m_GameData);}static void Finalizer(){EndRead();}}
 	[HarmonyPatch(typeof(TavernSaveManager),"Load")]internal static class Tavern{static void Prefix(){BeginRead();}static void Finalizer(){EndRead();}}
 	[HarmonyPatch(typeof(SaveManager),nameof(SaveManager.LoadGameData))]internal static class TavernData{static void Postfix(GameData __result){if(reading)Restore(__result);}}
 	[HarmonyPatch]internal static class Raw{static MethodBase TargetMethod(){return AccessTools.FirstMethod(typeof(SaveManager),m=>m.Name=="Load"&&!m.IsGenericMethod&&m.ReturnType==typeof(string));}static void Postfix(string __0,string __result){Observe(__0,__result);}}
-	[HarmonyPatch(typeof(SaveManager),nameof(SaveManager.Save),new[]{typeof(string),typeof(string)})]internal static class Save{
+	[HarmonyPatch]internal static class Save{
+		static MethodBase TargetMethod(){return AccessTools.DeclaredMethod(typeof(SaveManager),nameof(SaveManager.Save),new[]{typeof(string),typeof(string),typeof(bool)})??AccessTools.DeclaredMethod(typeof(SaveManager),nameof(SaveManager.Save),new[]{typeof(string),typeof(string)});}
 		internal static void Prefix(string __0,ref string __1){
 			// A live contract takes precedence over the restored one.
 			var contract=Plugin.Current??Plugin.Restored;
