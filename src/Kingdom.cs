@@ -56,8 +56,8 @@ namespace WeeklyContracts
             return result.ToArray();
         }
 
-        internal static bool Supported(ResourceData food)
-            => food != null && food.type != ResourceType.Undefined && food.buildingToTakeFrom != BuildingID.None;
+        internal static bool Supported(ResourceData resource)
+            => resource != null && resource.type != ResourceType.Undefined && resource.buildingToTakeFrom != BuildingID.None;
 
         internal static ResourceData PaidFood(Contract contract)
         {
@@ -73,7 +73,7 @@ namespace WeeklyContracts
         /// <summary>
         /// Only unreserved, non-empty packets of the requested type count as free.
         /// </summary>
-        static System.Collections.Generic.IEnumerable<ResourcePacket> FreePackets(ResourceStorage storage, ResourceType type)
+        static IEnumerable<ResourcePacket> FreePackets(ResourceStorage storage, ResourceType type)
             => storage.GetAllResourcePackets().Where(p => p != null && p.GetResourceType() == type
                 && !p.IsReserved() && p.GetAmount() > 0);
 
@@ -82,24 +82,24 @@ namespace WeeklyContracts
         /// the manager's global available amount and never falls below zero. With no building, the
         /// starting-resources dictionary is used instead.
         /// </summary>
-        internal static int Stock(ResourceData food)
+        internal static int Stock(ResourceData material)
         {
-            if (!Supported(food)) return 0;
+            if (!Supported(material)) return 0;
             var resources = ResourceManager.Instance;
-            var building = CityManager.Instance.GetBuilding(food.buildingToTakeFrom);
+            var building = CityManager.Instance.GetBuilding(material.buildingToTakeFrom);
             int local;
             if (building == null)
             {
-                resources.GetStartingResourcesDictionary().TryGetValue(food.type, out local);
+                resources.GetStartingResourcesDictionary().TryGetValue(material.type, out local);
             }
             else
             {
                 var storage = building.GetStorage();
                 local = storage.ShouldGenerateResourcePackets()
-                    ? FreePackets(storage, food.type).Sum(p => p.GetAmount())
-                    : storage.GetResourceQuantity(food.type, false);
+                    ? FreePackets(storage, material.type).Sum(p => p.GetAmount())
+                    : storage.GetResourceQuantity(material.type, false);
             }
-            return Math.Max(0, Math.Min(local, resources.GetResourceAvailableAmount(food.type, false)));
+            return Math.Max(0, Math.Min(local, resources.GetResourceAvailableAmount(material.type, false)));
         }
 
         internal static bool CanSpend(ResourceData material, int quantity, int stock)
@@ -131,24 +131,24 @@ namespace WeeklyContracts
         /// Removes quantity units from the same source Stock reads from. With packets, whole
         /// packets are taken until enough is gathered.
         /// </summary>
-        internal static bool Spend(ResourceData food, int quantity = 6)
+        internal static bool Spend(ResourceData material, int quantity = Contract.Price)
         {
-            if (!CanSpend(food, quantity, Stock(food))) return false;
-            var building = CityManager.Instance.GetBuilding(food.buildingToTakeFrom);
+            if (!CanSpend(material, quantity, Stock(material))) return false;
+            var building = CityManager.Instance.GetBuilding(material.buildingToTakeFrom);
             if (building == null)
             {
-                ResourceManager.Instance.GetStartingResourcesDictionary()[food.type] -= quantity;
+                ResourceManager.Instance.GetStartingResourcesDictionary()[material.type] -= quantity;
                 return true;
             }
             var storage = building.GetStorage();
             if (!storage.ShouldGenerateResourcePackets())
             {
-                storage.RemoveResourceWithoutPackage(food.type, quantity);
+                storage.RemoveResourceWithoutPackage(material.type, quantity);
                 return true;
             }
-            var taken = new System.Collections.Generic.List<ResourcePacket>();
+            var taken = new List<ResourcePacket>();
             int remaining = quantity;
-            foreach (var packet in FreePackets(storage, food.type).ToArray())
+            foreach (var packet in FreePackets(storage, material.type).ToArray())
             {
                 // Reserved state is checked again, because the array was captured before any
                 // packet was taken.
@@ -161,7 +161,7 @@ namespace WeeklyContracts
                 {
                     // Any overshoot is added back. Example: needing 6 and taking packets of 4 and
                     // 4 leaves -2, so 2 units are generated back.
-                    if (remaining < 0) storage.GenerateResource(food.type, -remaining);
+                    if (remaining < 0) storage.GenerateResource(material.type, -remaining);
                     return true;
                 }
             }
@@ -175,13 +175,13 @@ namespace WeeklyContracts
         /// runs only through the callback Contract.Deliver invokes, and the type number is passed
         /// with it.
         /// </summary>
-        internal static bool Deliver(Contract contract, ResourceData food)
+        internal static bool Deliver(Contract contract, ResourceData material)
         {
             var terms = contract.Terms;
-            if (!Supported(food) || !contract.Deliver(
+            if (!Supported(material) || !contract.Deliver(
                 terms.Coins == 0 ? Choices() : null,
-                () => Spend(food, terms.Quantity), (int)food.type)) return false;
-            ResourceManager.Instance.ResourceAmountChanged(food.type);
+                () => Spend(material, terms.Quantity), (int)material.type)) return false;
+            ResourceManager.Instance.ResourceAmountChanged(material.type);
             return true;
         }
 
@@ -206,9 +206,9 @@ namespace WeeklyContracts
             if (!Supported(food)) return false;
             var building = CityManager.Instance.GetBuilding(food.buildingToTakeFrom);
             if (building != null)
-                building.GetStorage().GenerateResource(food.type, 6);
+                building.GetStorage().GenerateResource(food.type, Contract.Price);
             else
-                ResourceManager.Instance.RegisterStartingResource(new ResourceAmount(food.type, 6));
+                ResourceManager.Instance.RegisterStartingResource(new ResourceAmount(food.type, Contract.Price));
             return true;
         }
 
@@ -263,7 +263,7 @@ namespace WeeklyContracts
 
         internal static bool CanClaim(string id) => ClaimTarget(id) != null;
 
-        static System.Collections.Generic.IEnumerable<string> EligibleChoices()
+        static IEnumerable<string> EligibleChoices()
         {
             var upgrades = Upgrades();
             return AddressablesManager.Instance.GetAllRelics().Keys
