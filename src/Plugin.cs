@@ -204,8 +204,8 @@ namespace WeeklyContracts {
             var material = Kingdom.Material(kind);
             // When the material is not supported, the order slot's name is shown in place of a
             // resource name.
-            string stock = Kingdom.Supported(material) ? material.GetName() : order.Slot.ToString();
-            Page($"{Kingdom.Stock(material)} {stock} available. Accepting costs nothing.", "Accept",
+            string resourceName = Kingdom.Supported(material) ? material.GetName() : order.Slot.ToString();
+            Page($"{Kingdom.Stock(material)} {resourceName} available. Accepting costs nothing.", "Accept",
                 () => { if (Current.Accept(kind)) Close(); else Show(); }, "Back", () => ShowOffers(kind),
                 null, "Contract Terms", kind, art: null, nested: true);
         }
@@ -375,8 +375,8 @@ namespace WeeklyContracts {
             static bool Prefix(InputAction.CallbackContext context) {
                 // Applies only while this plugin's modal reports open; keyboard and gamepad
                 // cancels still pass through.
-                var handoff = Instance?.modal;
-                if (handoff == null || !handoff.IsOpen) return true;
+                var modal = Instance?.modal;
+                if (modal == null || !modal.IsOpen) return true;
                 return !(context.control?.device is UnityEngine.InputSystem.Pointer);
             }
         }
@@ -488,44 +488,44 @@ namespace WeeklyContracts {
                 // the board would otherwise remain unreachable above it.
                 var firstDay = ___firstDay.GetComponent<Selectable>();
                 if (firstDay != null) {
-                    var up = button.navigation;
-                    up.mode = Navigation.Mode.Explicit;
-                    up.selectOnDown = firstDay;
-                    var day_range_end = ___firstDay.transform.parent;
+                    var buttonNavigation = button.navigation;
+                    buttonNavigation.mode = Navigation.Mode.Explicit;
+                    buttonNavigation.selectOnDown = firstDay;
+                    var days = ___firstDay.transform.parent;
                     // Checks day cells at child indices 21 through 27, capped at the child count.
                     // Automatic navigation is first copied into explicit fields so the other
                     // directions keep working. Cells whose down already points elsewhere are left
                     // alone.
-                    for (int i = 21; i < Math.Min(28, day_range_end.childCount); i++) {
-                        var day = day_range_end.GetChild(i).GetComponent<Selectable>();
+                    for (int i = 21; i < Math.Min(28, days.childCount); i++) {
+                        var day = days.GetChild(i).GetComponent<Selectable>();
                         if (day == null) continue;
-                        var down = day.navigation;
-                        if (down.mode != Navigation.Mode.Explicit) {
-                            down.selectOnLeft = day.FindSelectableOnLeft();
-                            down.selectOnRight = day.FindSelectableOnRight();
-                            down.selectOnUp = day.FindSelectableOnUp();
-                            down.selectOnDown = day.FindSelectableOnDown();
+                        var dayNavigation = day.navigation;
+                        if (dayNavigation.mode != Navigation.Mode.Explicit) {
+                            dayNavigation.selectOnLeft = day.FindSelectableOnLeft();
+                            dayNavigation.selectOnRight = day.FindSelectableOnRight();
+                            dayNavigation.selectOnUp = day.FindSelectableOnUp();
+                            dayNavigation.selectOnDown = day.FindSelectableOnDown();
                         }
-                        if (down.selectOnDown != null && down.selectOnDown != button) continue;
-                        down.mode = Navigation.Mode.Explicit;
-                        down.selectOnDown = button;
-                        day.navigation = down;
+                        if (dayNavigation.selectOnDown != null && dayNavigation.selectOnDown != button) continue;
+                        dayNavigation.mode = Navigation.Mode.Explicit;
+                        dayNavigation.selectOnDown = button;
+                        day.navigation = dayNavigation;
                         // The button's up target is the first cell wired, replaced by index 24
                         // when that cell qualifies.
-                        if (up.selectOnUp == null || i == 24) up.selectOnUp = day;
+                        if (buttonNavigation.selectOnUp == null || i == 24) buttonNavigation.selectOnUp = day;
                     }
-                    button.navigation = up;
+                    button.navigation = buttonNavigation;
                     // The first day's up goes to the button, and its other directions keep their
                     // automatic targets.
-                    var end = firstDay.navigation;
-                    if (end.mode != Navigation.Mode.Explicit) {
-                        end.selectOnRight = firstDay.FindSelectableOnRight();
-                        end.selectOnDown = firstDay.FindSelectableOnDown();
-                        end.selectOnLeft = firstDay.FindSelectableOnLeft();
+                    var firstDayNavigation = firstDay.navigation;
+                    if (firstDayNavigation.mode != Navigation.Mode.Explicit) {
+                        firstDayNavigation.selectOnRight = firstDay.FindSelectableOnRight();
+                        firstDayNavigation.selectOnDown = firstDay.FindSelectableOnDown();
+                        firstDayNavigation.selectOnLeft = firstDay.FindSelectableOnLeft();
                     }
-                    end.mode = Navigation.Mode.Explicit;
-                    end.selectOnUp = button;
-                    firstDay.navigation = end;
+                    firstDayNavigation.mode = Navigation.Mode.Explicit;
+                    firstDayNavigation.selectOnUp = button;
+                    firstDay.navigation = firstDayNavigation;
                 }
                 // Selects the contract button in both the game's gamepad manager and the
                 // EventSystem when the calendar opens.
