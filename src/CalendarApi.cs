@@ -18,8 +18,8 @@ namespace WeeklyContracts {
         out string resourceName, out int deadlineDay) {
       // Outputs are cleared first, so every false return leaves null names and zero numbers.
       title = resourceName = null; quantity = deadlineDay = 0;
-      var c = Plugin.Current ?? Plugin.Restored;
-      if (c == null || c.stage != Stage.Active) return false;
+      var contract = Plugin.Current ?? Plugin.Restored;
+      if (contract == null || contract.stage != Stage.Active) return false;
 
       var gm = SuperFantasyKingdom.GameManager.Instance;
       var gdm = SuperFantasyKingdom.GameDataManager.Instance;
@@ -28,19 +28,19 @@ namespace WeeklyContracts {
       if (gm == null || !gm.IsGameLoaded() || gm.IsUnloading() ||
           gdm == null || dm == null ||
           SuperFantasyKingdom.RaceManager.Instance == null ||
-          string.IsNullOrEmpty(c.run) || c.run != gdm.GetRunID()) return false;
+          string.IsNullOrEmpty(contract.run) || contract.run != gdm.GetRunID()) return false;
 
       int day = dm.CurrentDay();
       // The deadline day still counts until night. With deadline 7, day 7 passes by day and fails
       // at night, and day 8 fails at any hour.
-      if (c.offeredDay < 1 || day < c.offeredDay ||
-          c.IsPastDeadline(day, dm.IsNight()) ||
-          !Enum.IsDefined(typeof(OrderKind), c.selected)) return false;
+      if (contract.offeredDay < 1 || day < contract.offeredDay ||
+          contract.IsPastDeadline(day, dm.IsNight()) ||
+          !Enum.IsDefined(typeof(OrderKind), contract.selected)) return false;
 
-      var terms = c.Terms; var resource = Kingdom.Material(c.selected);
+      var terms = contract.Terms; var resource = Kingdom.Material(contract.selected);
       title = terms.Title; quantity = terms.Quantity;
       resourceName = Kingdom.Supported(resource) ? resource.GetName() : terms.Slot.ToString();
-      deadlineDay = c.deadline;
+      deadlineDay = contract.deadline;
       return true;
     }
   }

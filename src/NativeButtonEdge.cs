@@ -57,10 +57,10 @@ namespace WeeklyContracts
             // Sprite swap shows its state through overrideSprite, so comparing that to the
             // highlighted and pressed sprites detects hover or press.
             var current = plate.overrideSprite;
-            var highlighted = button.spriteState;
+            var sprites = button.spriteState;
             bool visible = button.isActiveAndEnabled && button.IsInteractable() && plate.isActiveAndEnabled
-                && current != null && (current == highlighted.highlightedSprite
-                    || current == highlighted.pressedSprite);
+                && current != null && (current == sprites.highlightedSprite
+                    || current == sprites.pressedSprite);
             edge.enabled = visible;
             if (!visible) return;
             var rectangle = edge.rectTransform;

@@ -175,7 +175,7 @@ namespace WeeklyContracts
         {
             var terms = OrderTerms.Get(kind);
             var resource = Kingdom.Material(kind);
-            var enabled = Kingdom.Supported(resource);
+            var supported = Kingdom.Supported(resource);
             var amount = Kingdom.Stock(resource);
             var card = ContractCards.Block(terms.Title, row, CardWidth, CardHeight);
             var button = card.gameObject.AddComponent<OfferCardButton>();
@@ -199,7 +199,7 @@ namespace WeeklyContracts
 
             // When the kingdom does not support the resource, the slot's enum name is used instead
             // of the resource's name.
-            var name = enabled ? resource.GetName() : terms.Slot.ToString();
+            var name = supported ? resource.GetName() : terms.Slot.ToString();
             // The resource icon is preferred; without a resource or icon, the name is drawn as
             // large text in roughly the same area.
             if (resource != null && resource.icon != null) ContractCards.Icon(
@@ -222,10 +222,10 @@ namespace WeeklyContracts
             // Readiness returns the status text and sets ready, which picks green for deliverable
             // and orange otherwise.
             var readiness = Kingdom.Readiness(terms, resource, amount, out var ready, false);
-            if (enabled) Caption(card, font, "Stock", string.Format("{0} available", amount),
+            if (supported) Caption(card, font, "Stock", string.Format("{0} available", amount),
                 14f, 357f, 252f, 22f, 21f);
             // Without a stock line, the status moves up to the stock line's y of 357.
-            Caption(card, font, "Delivery status", readiness, 14f, enabled ? 379 : 357,
+            Caption(card, font, "Delivery status", readiness, 14f, supported ? 379 : 357,
                 252f, 25f, 22f).color = ready ? new Color32(204, 238, 161, 255)
                 : new Color32(255, 205, 139, 255);
             return button;

@@ -35,8 +35,7 @@ namespace WeeklyContracts
                 // native fallback.
                 Type owner = assembly.GetType("MoreRelics.Registry", true);
                 FieldInfo field = owner.GetField("Entries", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-                object value = field?.GetValue(null);
-                IEnumerable entries = value as IEnumerable;
+                IEnumerable entries = field?.GetValue(null) as IEnumerable;
                 if (entries == null)
                 {
                     throw new MissingFieldException("Registry.Entries");
