@@ -121,8 +121,8 @@ namespace WeeklyContracts {
             Show();
         }
         void Refresh() {
-            var m = DaytimeManager.Instance;
-            if (Current != null && m != null) Current.Advance(m.CurrentDay(), m.IsMorning(), m.IsNight());
+            var clock = DaytimeManager.Instance;
+            if (Current != null && clock != null) Current.Advance(clock.CurrentDay(), clock.IsMorning(), clock.IsNight());
         }
         /// <summary>
         /// Only these stages can be reopened from the calendar.
@@ -228,11 +228,11 @@ namespace WeeklyContracts {
             // Current has been replaced.
             var origin = Current;
             Close();
-            var o = OverlayManager.Instance; var m = o.GetMerchantScreen();
-            m.Init("Choose Your Relic");
-            m.SetText("Choose one relic as your contract reward.");
-            o.SetCanCloseOverlay(true);
-            var cancel = m.SetCancel("Later", transform: false)
+            var overlay = OverlayManager.Instance; var merchant = overlay.GetMerchantScreen();
+            merchant.Init("Choose Your Relic");
+            merchant.SetText("Choose one relic as your contract reward.");
+            overlay.SetCanCloseOverlay(true);
+            var cancel = merchant.SetCancel("Later", transform: false)
                 .GetComponent<Button>();
             var buttons = new List<Button>();
             Button target = null;
@@ -243,7 +243,7 @@ namespace WeeklyContracts {
                 var claimed = Kingdom.ClaimTarget(id);
                 var relic = claimed ?? (string.IsNullOrEmpty(id) ? null : AddressablesManager.Instance.GetRelic(id));
                 if (relic == null) continue;
-                var card = m.AddRelic(relic).GetComponent<UICardRelic>();
+                var card = merchant.AddRelic(relic).GetComponent<UICardRelic>();
                 // Each card's rows are shifted left by 12 units per position, e.g. the third card
                 // by 24.
                 foreach (RectTransform row in card.transform) row.anchoredPosition += Vector2.left * (offset * 12);
@@ -283,7 +283,7 @@ namespace WeeklyContracts {
                     selectOnDown = cancel };
             var selected = target ?? buttons.FirstOrDefault() ?? cancel;
             Navigate(cancel, selected, null, null);
-            m.Display();
+            merchant.Display();
             GamepadManager.Instance.SetGameObjectToSelect(selected.gameObject, true);
             EventSystem.current?.SetSelectedGameObject(selected.gameObject);
         }

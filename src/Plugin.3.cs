@@ -411,10 +411,10 @@ namespace WeeklyContracts
             if (heading != null) ContractCards.Heading(next, heading);
             if (art != null) ContractCards.RelicArt(next, art);
             var accepted = next.transform.Find("Buttons/BuyButton").GetComponent<Button>();
-            var other_button = next.transform.Find("Buttons/Cancel").GetComponent<Button>();
+            var otherButton = next.transform.Find("Buttons/Cancel").GetComponent<Button>();
             // Fresh events, so listeners from earlier pages can't fire here.
             accepted.onClick = new Button.ButtonClickedEvent();
-            other_button.onClick = new Button.ButtonClickedEvent();
+            otherButton.onClick = new Button.ButtonClickedEvent();
             if (primary != null) next.SetAccept(primary, new UnityEngine.Events.UnityAction(Run(accept)));
             else next.RemoveAccept();
             next.SetCancel(secondary, new UnityEngine.Events.UnityAction(Run(other)));
@@ -424,13 +424,13 @@ namespace WeeklyContracts
                 var layout = next.GetComponent<VerticalLayoutGroup>();
                 // Bottom padding matches the top so the extra Later button has room.
                 layout.padding.bottom = layout.padding.top;
-                later = UnityEngine.Object.Instantiate(other_button, next.transform);
+                later = UnityEngine.Object.Instantiate(otherButton, next.transform);
                 later.GetComponentInChildren<TextMeshProUGUI>().text = "Later";
                 later.onClick = new Button.ButtonClickedEvent();
                 later.onClick.AddListener(new UnityEngine.Events.UnityAction(Run(Close)));
-                LinkButtons(primary != null ? accepted : null, other_button, later);
+                LinkButtons(primary != null ? accepted : null, otherButton, later);
             }
-            Button selected = primary != null ? accepted : other_button;
+            Button selected = primary != null ? accepted : otherButton;
             // Offer rows form a vertical loop through Accept. Left and right switch between Accept
             // and the second button.
             if (summary != null) ContractCards.Order(next, accepted, summary.Value, Current.deadline, false);
@@ -446,8 +446,8 @@ namespace WeeklyContracts
                 {
                     Navigate(buttons[index], index == 0 ? accepted : buttons[index - 1], index + 1 == buttons.Length ? accepted : buttons[index + 1], null);
                 }
-                Navigate(accepted, buttons[buttons.Length - 1], buttons[0], other_button);
-                Navigate(other_button, buttons[buttons.Length - 1], buttons[0], accepted);
+                Navigate(accepted, buttons[buttons.Length - 1], buttons[0], otherButton);
+                Navigate(otherButton, buttons[buttons.Length - 1], buttons[0], accepted);
                 // The first offer row starts selected.
                 selected = buttons[0];
             }

@@ -245,9 +245,9 @@ namespace WeeklyContracts {
             // Its Refund button appears only when PaidFood resolves a definition.
             if (Current.rewards == null || !Current.rewards.Any(Kingdom.CanClaim)) {
                 var food = Kingdom.PaidFood(Current);
-                string food_choice = food != null ? $"Take your six {food.GetName()} back or keep the reward for later." :
+                string foodChoice = food != null ? $"Take your six {food.GetName()} back or keep the reward for later." :
                         "Restore the paid resource definition to collect a refund, or keep the reward for later.";
-                Page("Your relics are currently unavailable. " + food_choice,
+                Page("Your relics are currently unavailable. " + foodChoice,
                     food != null ? "Refund" : null, () => { if (Kingdom.ReturnPayment(Current)) Close(); else Show(); }, "Later", Close);
                 return;
             }
@@ -401,13 +401,13 @@ namespace WeeklyContracts {
             if (art != null) ContractCards.RelicArt(next, art);
             // onClick is reset on both prefab buttons before SetAccept and SetCancel, so listeners
             // from earlier cards do not fire.
-            var accept_button = next.transform.Find("Buttons/BuyButton").GetComponent<Button>();
-            var cancel_button = next.transform.Find("Buttons/Cancel").GetComponent<Button>();
-            accept_button.onClick = new Button.ButtonClickedEvent(); cancel_button.onClick = new Button.ButtonClickedEvent();
+            var acceptButton = next.transform.Find("Buttons/BuyButton").GetComponent<Button>();
+            var cancelButton = next.transform.Find("Buttons/Cancel").GetComponent<Button>();
+            acceptButton.onClick = new Button.ButtonClickedEvent(); cancelButton.onClick = new Button.ButtonClickedEvent();
             if (primary != null) next.SetAccept(primary, () => Do(accept)); else next.RemoveAccept();
             next.SetCancel(secondary, () => Do(other));
             // Each flag tells Footer whether that button's label is Back or Later.
-            ContractCards.Footer(accept_button, cancel_button, primary == "Back" || primary == "Later", secondary == "Back" || secondary == "Later");
+            ContractCards.Footer(acceptButton, cancelButton, primary == "Back" || primary == "Later", secondary == "Back" || secondary == "Later");
             // Ignores the press if this card was replaced or hidden, the contract changed, it is
             // still the opening frame, the opening press is held, or the game is unloading.
             // Otherwise it refreshes the stage first.
@@ -417,12 +417,12 @@ namespace WeeklyContracts {
                 Refresh();
                 action();
             }
-            var initialFocus = primary != null ? accept_button : cancel_button;
-            if (summary.HasValue) ContractCards.Summary(next, accept_button, summary.Value, Current.deadline);
+            var initialFocus = primary != null ? acceptButton : cancelButton;
+            if (summary.HasValue) ContractCards.Summary(next, acceptButton, summary.Value, Current.deadline);
             // With offers, the chooser decides the first focus and sends a picked offer through Do
             // to ReviewOffer.
             if (offers != null && offers.Length > 0) {
-                chooser = new OfferChooser(next, accept_button, cancel_button, offers, Current.deadline, preferredOffer,
+                chooser = new OfferChooser(next, acceptButton, cancelButton, offers, Current.deadline, preferredOffer,
                     kind => Do(() => ReviewOffer(kind)));
                 initialFocus = chooser.InitialFocus;
             }
