@@ -21,20 +21,20 @@ namespace WeeklyContracts {
       var contract = Plugin.Current ?? Plugin.Restored;
       if (contract == null || contract.stage != Stage.Active) return false;
 
-      var gm = SuperFantasyKingdom.GameManager.Instance;
-      var gdm = SuperFantasyKingdom.GameDataManager.Instance;
-      var dm = SuperFantasyKingdom.DaytimeManager.Instance;
+      var game = SuperFantasyKingdom.GameManager.Instance;
+      var gameData = SuperFantasyKingdom.GameDataManager.Instance;
+      var clock = SuperFantasyKingdom.DaytimeManager.Instance;
       // A contract whose run ID differs from the current run is not reported.
-      if (gm == null || !gm.IsGameLoaded() || gm.IsUnloading() ||
-          gdm == null || dm == null ||
+      if (game == null || !game.IsGameLoaded() || game.IsUnloading() ||
+          gameData == null || clock == null ||
           SuperFantasyKingdom.RaceManager.Instance == null ||
-          string.IsNullOrEmpty(contract.run) || contract.run != gdm.GetRunID()) return false;
+          string.IsNullOrEmpty(contract.run) || contract.run != gameData.GetRunID()) return false;
 
-      int day = dm.CurrentDay();
+      int day = clock.CurrentDay();
       // The deadline day still counts until night. With deadline 7, day 7 passes by day and fails
       // at night, and day 8 fails at any hour.
       if (contract.offeredDay < 1 || day < contract.offeredDay ||
-          contract.IsPastDeadline(day, dm.IsNight()) ||
+          contract.IsPastDeadline(day, clock.IsNight()) ||
           !Enum.IsDefined(typeof(OrderKind), contract.selected)) return false;
 
       var terms = contract.Terms; var resource = Kingdom.Material(contract.selected);
